@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+
+using IxveVio.ViewModels;
+
+namespace IxveVio.Views;
+
+public partial class LoginView : UserControl
+{
+    public LoginView()
+    {
+        // Loads the AXAML layout; without this call the control renders empty.
+        this.InitializeComponent();
+    }
+}
