@@ -292,6 +292,7 @@ namespace IxveVio.Services
         public IReadOnlyList<Kunde> AlleKunden => _kunden;
         public IReadOnlyList<Auftrag> AlleAuftraege => _auftraege;
         public IReadOnlyList<AuftragsStation> Stationen => _stationen;
+        public IReadOnlyList<Zeiteintrag> Zeiteintraege => _zeiten;
 
         public IReadOnlyList<Zeiteintrag> ZeiteintraegeHeute(string mitarbeiter)
         {
