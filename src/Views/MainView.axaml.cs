@@ -10,6 +10,16 @@ public partial class MainView : UserControl
     public MainView()
     {
         InitializeComponent();
+        AuftragList.ItemTemplate = DetailCardTemplate;
+        AndroidAuftragList.ItemTemplate = DetailCardTemplate;
+        ZeitListe.ItemTemplate = EntryCardTemplate;
+        KundePicker.ItemTemplate = NameTemplate;
+        GeraetPicker.ItemTemplate = NameTemplate;
+        StationPicker.ItemTemplate = NameTemplate;
+        KundenListe.ItemTemplate = NameTemplate;
+        GeraeteListe.ItemTemplate = NameTemplate;
+        ThemePicker.ItemTemplate = TitleTemplate;
+        ZeitArtPicker.ItemTemplate = LabelTemplate;
         RootGrid.SizeChanged += (_, _) => UpdateResponsiveLayout();
         // A view model assigned after loading must get the signature callbacks too, so wiring also
         // runs here.
