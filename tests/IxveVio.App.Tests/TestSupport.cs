@@ -51,8 +51,14 @@ public sealed class SyncServerFixture : IDisposable
     private readonly Process _process;
 
     public SyncServerFixture()
+        : this(FreePort())
     {
-        Url = "http://127.0.0.1:" + FreePort();
+    }
+
+    private SyncServerFixture(int port)
+    {
+        Port = port;
+        Url = "http://127.0.0.1:" + port;
         var root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs", "SyncServer")))
             root = Path.GetDirectoryName(root)!;
@@ -84,7 +90,11 @@ public sealed class SyncServerFixture : IDisposable
         }
     }
 
+    /// <summary>Starts a server of its own on the given port, with fresh seed data.</summary>
+    public static SyncServerFixture OnPort(int port) => new(port);
+
     public string Url { get; }
+    public int Port { get; }
 
     /// <summary>A loopback URL where nothing listens.</summary>
     public static string DeadUrl => "http://127.0.0.1:" + FreePort();
