@@ -29,6 +29,7 @@ public partial class MainViewModel : ViewModelBase
         _data.SyncStateChanged += () => Dispatcher.UIThread.Post(RaiseSyncState);
         ThemeManager.Instance.ThemesReloaded += (_, _) => RefreshThemes();
         ThemeManager.Instance.ThemeChanged += (_, _) => RefreshThemes();
+        SelectedZeitArt = ZeitArtOptions[0];
         RefreshThemes();
         ReloadLists();
     }
@@ -467,7 +468,7 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private Task StartZeit() => RunAsync(async () =>
     {
-        var art = (SelectedZeitArt ?? ZeitArtOptions[0]).Art;
+        var art = SelectedZeitArt?.Art ?? ZeitArt.Arbeit;
         var notiz = string.IsNullOrWhiteSpace(ZeitNotiz) ? null : ZeitNotiz.Trim();
         await _data.StartZeitAsync(Mitarbeiter, art, ZeitAuftrag?.Id, ZeitAuftrag?.Nummer, notiz);
         ZeitNotiz = "";
