@@ -249,8 +249,10 @@ public partial class MainViewModel : ViewModelBase
 
     private async Task LoadGeraeteCoreAsync()
     {
-        Geraete = await _data.ListGeraeteAsync();
-        ReselectPickers();
+        var geraete = await _data.ListGeraeteAsync();
+        var pickerIds = PickerIds();
+        Geraete = geraete;
+        ReselectPickers(pickerIds);
     }
 
     [RelayCommand]
@@ -290,13 +292,14 @@ public partial class MainViewModel : ViewModelBase
     private void ReloadLists()
     {
         var selectedId = SelectedAuftrag?.Id;
+        var pickerIds = PickerIds();
         _reloading = true;
         try
         {
             Kunden = _data.AlleKunden.ToList();
             Auftraege = _data.AlleAuftraege.ToList();
             SelectedAuftrag = Auftraege.FirstOrDefault(a => a.Id == selectedId);
-            ReselectPickers();
+            ReselectPickers(pickerIds);
         }
         finally
         {
@@ -309,11 +312,15 @@ public partial class MainViewModel : ViewModelBase
         RaiseSyncState();
     }
 
-    private void ReselectPickers()
+    /// <summary>Taken before a list is replaced: a bound picker writes null back once its item is gone.</summary>
+    private (string? Kunde, string? Geraet, string? ZeitAuftrag) PickerIds() =>
+        (AuftragKunde?.Id, AuftragGeraet?.Id, ZeitAuftrag?.Id);
+
+    private void ReselectPickers((string? Kunde, string? Geraet, string? ZeitAuftrag) ids)
     {
-        AuftragKunde = Kunden.FirstOrDefault(k => k.Id == AuftragKunde?.Id);
-        AuftragGeraet = Geraete.FirstOrDefault(g => g.Id == AuftragGeraet?.Id);
-        ZeitAuftrag = Auftraege.FirstOrDefault(a => a.Id == ZeitAuftrag?.Id);
+        AuftragKunde = Kunden.FirstOrDefault(k => k.Id == ids.Kunde);
+        AuftragGeraet = Geraete.FirstOrDefault(g => g.Id == ids.Geraet);
+        ZeitAuftrag = Auftraege.FirstOrDefault(a => a.Id == ids.ZeitAuftrag);
     }
 
     // ---- Orders -------------------------------------------------------------------------------

@@ -1,6 +1,8 @@
 using System.Text.Json;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using IxveVio.Models;
+using IxveVio.Views;
 using Xunit;
 
 namespace IxveVio.Tests;
@@ -42,6 +44,8 @@ public class OrderTests
     {
         var vm = await Ui.ConnectedViewModel(_server.Url);
         await Ui.LogInAsync(vm);
+        var window = new Window { Width = 1200, Height = 800, Content = new MainView { DataContext = vm } };
+        window.Show();
         var hoechste = vm.Auftraege.Max(a => int.Parse(a.Nummer["AO-".Length..]));
 
         vm.NeuerAuftragCommand.Execute(null);
@@ -55,6 +59,8 @@ public class OrderTests
         Assert.Equal($"AO-{hoechste + 1}", auftrag.Nummer);
         Assert.Equal("Offen · Neue Anlage · Tablet Service 2", auftrag.Detail);
 
+        // The sync hands the pickers new lists; the form keeps its customer and device.
+        await vm.SyncCommand.ExecuteAsync(null);
         vm.AuftragBeschreibung = "Neue Anlage, zweiter Termin";
         await vm.SpeichereAuftragCommand.ExecuteAsync(null);
         Assert.Equal("Tablet Service 2", vm.SelectedAuftrag!.GeraetName);
@@ -68,6 +74,7 @@ public class OrderTests
         await vm.SpeichereAuftragCommand.ExecuteAsync(null);
         Assert.Equal("Auftragsnummer existiert bereits.", vm.ToastMessage);
         Assert.Null(vm.SelectedAuftrag);
+        window.Close();
     }
 
     [AvaloniaFact]
