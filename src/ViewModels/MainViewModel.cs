@@ -186,8 +186,13 @@ public partial class MainViewModel : ViewModelBase
         OnPropertyChanged(nameof(SyncStatusToolTip));
     }
 
+    /// <summary>Like the login, so that devices missed by an offline login are loaded.</summary>
     [RelayCommand]
-    private Task Sync() => RunAsync(() => _data.SyncAsync(Mitarbeiter));
+    private async Task Sync()
+    {
+        await RunAsync(() => _data.SyncAsync(Mitarbeiter));
+        await RunAsync(LoadGeraeteCoreAsync);
+    }
 
     // ---- Server settings and devices ----------------------------------------------------------
 

@@ -155,6 +155,19 @@ public class SyncTests
     }
 
     [AvaloniaFact]
+    public async Task A_sync_after_a_login_without_server_loads_the_devices()
+    {
+        var url = SyncServerFixture.DeadUrl;
+        var vm = await Ui.ConnectedViewModel(url);
+        await Ui.LogInAsync(vm);
+        Assert.Empty(vm.Geraete);
+
+        using var server = SyncServerFixture.OnPort(new Uri(url).Port);
+        await vm.SyncCommand.ExecuteAsync(null);
+        Assert.Contains(vm.Geraete, g => g.Id == "gr-tablet-2");
+    }
+
+    [AvaloniaFact]
     public async Task Sync_status_shows_a_wrong_server_login_and_a_missing_url()
     {
         var vm = await Ui.ConnectedViewModel(_server.Url, password: "falsch");

@@ -159,13 +159,13 @@ public static class Ui
         return vm;
     }
 
-    /// <summary>Logs in as demo and waits for the login sync.</summary>
+    /// <summary>Logs in as demo and waits for the login sync, or its failure.</summary>
     public static async Task LogInAsync(MainViewModel vm)
     {
         vm.Login.Username = "demo";
         vm.Login.Password = "demo";
         vm.Login.LoginCommand.Execute(null);
-        await WaitFor(() => vm.IsAppVisible && (vm.SyncStatus == Models.FieldSyncStatus.Offline || vm.Auftraege.Count > 0));
+        await WaitFor(() => vm.IsAppVisible && (vm.SyncStatus is Models.FieldSyncStatus.Offline or Models.FieldSyncStatus.Error || vm.Auftraege.Count > 0));
     }
 
     public static async Task SaveUrl(MainViewModel vm, string url)
