@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json;
 using IxveVio.Data;
 
 namespace IxveVio.Helper;
@@ -20,6 +21,8 @@ public static class FieldSyncUserMessages
                 "Server nicht erreichbar – Netzwerk und Server-URL prüfen.",
             TaskCanceledException or TimeoutException =>
                 "Zeitüberschreitung – der Server hat nicht rechtzeitig geantwortet.",
+            JsonException =>
+                "Unerwartete Antwort vom Server – Server-URL prüfen.",
             _ => ex.Message
         };
     }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -152,7 +153,7 @@ public partial class MainViewModel : ViewModelBase
             await action();
         }
         catch (Exception ex) when (ex is FieldSyncException or ArgumentException or InvalidOperationException
-                                       or HttpRequestException or TaskCanceledException)
+                                       or HttpRequestException or TaskCanceledException or JsonException)
         {
             Toast(FieldSyncUserMessages.ToUserMessage(ex));
         }

@@ -1,3 +1,4 @@
+using System.Net;
 using Avalonia.Headless.XUnit;
 using IxveVio.Base;
 using IxveVio.Helper;
@@ -165,6 +166,25 @@ public class SyncTests
         using var server = SyncServerFixture.OnPort(new Uri(url).Port);
         await vm.SyncCommand.ExecuteAsync(null);
         Assert.Contains(vm.Geraete, g => g.Id == "gr-tablet-2");
+    }
+
+    [AvaloniaFact]
+    public async Task A_server_that_answers_with_a_web_page_gives_a_message()
+    {
+        var url = SyncServerFixture.DeadUrl + "/";
+        using var portal = new HttpListener();
+        portal.Prefixes.Add(url);
+        portal.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await portal.GetContextAsync();
+            context.Response.ContentType = "text/html";
+            await context.Response.OutputStream.WriteAsync("<html><body>Portal</body></html>"u8.ToArray());
+            context.Response.Close();
+        });
+
+        var vm = await Ui.ConnectedViewModel(url);
+        Assert.Equal("Unerwartete Antwort vom Server – Server-URL prüfen.", vm.ToastMessage);
     }
 
     [AvaloniaFact]
