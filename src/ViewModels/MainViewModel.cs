@@ -72,6 +72,13 @@ public partial class MainViewModel : ViewModelBase
         RefreshAppSectionVisibility();
     }
 
+    /// <summary>Narrowing shows the list; as after "Zurück", the order is let go so that a click opens it again.</summary>
+    partial void OnIsCompactChanged(bool value)
+    {
+        if (value && !IsDetailOpen && !IsAndroidApp)
+            SelectedAuftrag = null;
+    }
+
     /// <summary>Closes the signature overlay, the server settings or an open compact detail, in that order.</summary>
     public bool TryHandleBack()
     {

@@ -133,9 +133,10 @@ public class ThemeAndLayoutTests
         window.Show();
         Assert.False(vm.IsCompact);
         Assert.True(vm.IsListPaneVisible && vm.IsDetailPaneVisible);
+        vm.SelectedAuftrag = vm.Auftraege[0];
 
         vm.UpdateViewport(600, 800);
-        Assert.Equal((true, false), (vm.IsListPaneVisible, vm.IsDetailPaneVisible));
+        Assert.Equal((true, false, null), (vm.IsListPaneVisible, vm.IsDetailPaneVisible, vm.SelectedAuftrag));
         vm.SelectedAuftrag = vm.Auftraege[0];
         Assert.Equal((false, true), (vm.IsListPaneVisible, vm.IsDetailPaneVisible));
         Assert.True(vm.TryHandleBack());
