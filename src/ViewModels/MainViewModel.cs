@@ -179,10 +179,7 @@ public partial class MainViewModel : ViewModelBase
         RefreshAppSectionVisibility();
         ReloadLists();
         if (_data.IsApiConfigured)
-        {
-            await RunAsync(() => _data.SyncAsync(Mitarbeiter));
-            await RunAsync(LoadGeraeteCoreAsync);
-        }
+            await Sync();
     }
 
     public FieldSyncStatus SyncStatus => _data.SyncStatus;
@@ -194,7 +191,7 @@ public partial class MainViewModel : ViewModelBase
         OnPropertyChanged(nameof(SyncStatusToolTip));
     }
 
-    /// <summary>Like the login, so that devices missed by an offline login are loaded.</summary>
+    /// <summary>Also loads the devices, so that devices missed by an offline login are loaded.</summary>
     [RelayCommand]
     private async Task Sync()
     {
