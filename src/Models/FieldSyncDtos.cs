@@ -85,6 +85,7 @@ public class FieldSyncSetAuftragGeraetRequest
 
 public class FieldSyncStartZeitRequest
 {
+    public Guid Id { get; set; }
     public string Mitarbeiter { get; set; } = "";
     public ZeitArt Art { get; set; }
     public string? AuftragId { get; set; }

@@ -252,11 +252,20 @@ namespace IxveVio.Services
         {
             var auftrag = _auftraege.FirstOrDefault(a => a.Id == auftragId)
                 ?? throw new InvalidOperationException("Auftrag nicht gefunden.");
-            // The device name is looked up from the server's device list. Without an API, or with
-            // an unknown id, the name becomes null while the id is still set.
-            var geraetName = geraetId == null
-                ? null
-                : (await ListGeraeteAsync(cancellationToken)).FirstOrDefault(g => g.Id == geraetId)?.Name;
+            // The device name is looked up from the server's device list. Without an API, with an
+            // unreachable server, or with an unknown id, the name becomes null while the id is
+            // still set.
+            string? geraetName = null;
+            try
+            {
+                geraetName = geraetId == null
+                    ? null
+                    : (await ListGeraeteAsync(cancellationToken)).FirstOrDefault(g => g.Id == geraetId)?.Name;
+            }
+            catch (Exception)
+            {
+                // The assignment below is still stored and, when the server call fails too, queued.
+            }
             auftrag.GeraetId = geraetId;
             auftrag.GeraetName = geraetName;
             _store.UpsertAuftrag(auftrag);
@@ -329,6 +338,7 @@ namespace IxveVio.Services
             {
                 var request = new FieldSyncStartZeitRequest
                 {
+                    Id = Guid.NewGuid(),
                     Mitarbeiter = mitarbeiter,
                     Art = art,
                     AuftragId = auftragId,
@@ -346,13 +356,12 @@ namespace IxveVio.Services
                 }
                 catch (Exception ex)
                 {
-                    // When the server call fails, an entry with a fresh local Guid is stored so
-                    // tracking runs offline. The queued request carries no Id, so the server
-                    // creates its own entry on replay, and a later pull can bring it in beside
-                    // this local one.
+                    // When the server call fails, an entry with the request's Id is stored so
+                    // tracking runs offline. The queued request carries the same Id, so the
+                    // server creates this entry on replay and a later pull replaces it in place.
                     var local = new Zeiteintrag
                     {
-                        Id = Guid.NewGuid(),
+                        Id = request.Id,
                         Mitarbeiter = mitarbeiter,
                         Start = DateTime.Now,
                         Art = art,
@@ -759,18 +768,41 @@ namespace IxveVio.Services
             CancellationToken cancellationToken = default)
         {
             Auftrag auftrag;
-            if (string.IsNullOrWhiteSpace(auftragId))
+            FieldSyncException? nurLokalGespeichert = null;
+            try
             {
-                auftrag = await AnlegenAuftragAsync(nummer, kundeId, beschreibung, cancellationToken);
+                if (string.IsNullOrWhiteSpace(auftragId))
+                {
+                    auftrag = await AnlegenAuftragAsync(nummer, kundeId, beschreibung, cancellationToken);
+                }
+                else
+                {
+                    auftrag = await AktualisiereAuftragAsync(auftragId, nummer, kundeId, beschreibung, cancellationToken);
+                }
             }
-            else
+            catch (FieldSyncException ex)
             {
-                auftrag = await AktualisiereAuftragAsync(auftragId, nummer, kundeId, beschreibung, cancellationToken);
+                // The save is stored locally and queued; the device step still runs on that copy,
+                // and the save's failure is reported afterwards.
+                nurLokalGespeichert = ex;
+                auftrag = _auftraege.First(a => a.Nummer == nummer.Trim());
             }
 
             if (!string.Equals(auftrag.GeraetId, geraetId, StringComparison.Ordinal))
             {
-                auftrag = await SetAuftragGeraetAsync(auftrag.Id, geraetId, cancellationToken);
+                try
+                {
+                    auftrag = await SetAuftragGeraetAsync(auftrag.Id, geraetId, cancellationToken);
+                }
+                catch (FieldSyncException) when (nurLokalGespeichert != null)
+                {
+                    // The device change is queued behind the save; the save's failure follows.
+                }
+            }
+
+            if (nurLokalGespeichert != null)
+            {
+                throw nurLokalGespeichert;
             }
 
             return auftrag;

@@ -66,7 +66,8 @@ field.MapPost("/zeiten/start", (Zeiteintrag request) => data.Locked(() =>
     var laufend = data.Zeiten.Values.FirstOrDefault(z => z.Mitarbeiter == request.Mitarbeiter && z.EndeUtc == null);
     if (laufend != null)
         return Results.Ok(laufend);
-    request.Id = Guid.NewGuid();
+    if (request.Id == Guid.Empty)
+        request.Id = Guid.NewGuid();
     request.StartUtc = DateTime.UtcNow;
     request.EndeUtc = null;
     data.Zeiten[request.Id] = data.Touch(request);

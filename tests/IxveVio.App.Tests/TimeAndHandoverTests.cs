@@ -138,20 +138,29 @@ public class TimeAndHandoverTests
     public async Task Queued_changes_are_replayed_oldest_first_so_an_order_follows_its_new_customer()
     {
         TestHome.Fresh();
-        AppSettingsStore.Update(s => s.ApiUrl = SyncServerFixture.DeadUrl);
+        AppSettingsStore.Update(s => { s.ApiUrl = _server.Url; s.ApiUsername = "sync"; s.ApiPassword = "sync"; });
         var store = new FieldLocalStore(Path.Combine(AppSettingsStore.DataDirectory, "fielddata.db"));
         using var service = new FieldDataService(store);
+        await service.SyncAsync("demo");
+        // The server stops answering; the next sync after it is back pulls only what changed.
+        AppSettingsStore.Update(s => s.ApiUrl = SyncServerFixture.DeadUrl);
+        service.ConfigureApi();
         await Assert.ThrowsAsync<FieldSyncException>(() => service.AnlegenKundeAsync("Neukunde", "", "", "", null));
-        var kunde = service.AlleKunden.Single();
-        await Assert.ThrowsAsync<FieldSyncException>(() => service.AnlegenAuftragAsync("AO-7" + Random.Shared.Next(100000), kunde.Id, "Erstauftrag"));
-        Assert.Equal(new[] { "CreateKunde", "CreateAuftrag" }, store.ListPendingOps().Select(op => op.OpType));
+        var kunde = service.AlleKunden.Single(k => k.Name == "Neukunde");
+        await Assert.ThrowsAsync<FieldSyncException>(() => service.SpeichereAuftragAsync(null, "AO-7" + Random.Shared.Next(100000), kunde.Id, "Erstauftrag", "gr-tablet-2"));
+        var auftrag = service.AlleAuftraege.Single(a => a.Beschreibung == "Erstauftrag");
+        var wer = "offline-" + Guid.NewGuid().ToString("N")[..6];
+        await Assert.ThrowsAsync<FieldSyncException>(() => service.StartZeitAsync(wer, ZeitArt.Arbeit, auftrag.Id, auftrag.Nummer, null));
+        await Assert.ThrowsAsync<FieldSyncException>(() => service.StopZeitAsync(wer));
+        Assert.Equal(new[] { "CreateKunde", "CreateAuftrag", "SetAuftragGeraet", "StartZeit", "StopZeit" }, store.ListPendingOps().Select(op => op.OpType));
 
-        AppSettingsStore.Update(s => { s.ApiUrl = _server.Url; s.ApiUsername = "sync"; s.ApiPassword = "sync"; });
+        AppSettingsStore.Update(s => s.ApiUrl = _server.Url);
         service.ConfigureApi();
         await service.SyncAsync("demo");
 
         Assert.Equal(0, store.PendingOpCount());
-        Assert.Contains(service.AlleAuftraege, a => a.Beschreibung == "Erstauftrag" && a.Kunde == "Neukunde");
+        Assert.Contains(service.AlleAuftraege, a => a.Beschreibung == "Erstauftrag" && a.Kunde == "Neukunde" && a.GeraetName == "Tablet Service 2");
+        Assert.Single(service.Zeiteintraege, z => z.Mitarbeiter == wer);
     }
 
     [AvaloniaFact]
