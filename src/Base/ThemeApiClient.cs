@@ -106,6 +106,7 @@ public sealed class ThemeApiClient : IDisposable
         var body = await response.Content.ReadAsStringAsync();
         var status = (int)response.StatusCode;
         var uri = response.RequestMessage?.RequestUri?.ToString() ?? string.Empty;
+        response.Dispose();
         throw new HttpRequestException($"{operation} fehlgeschlagen ({status}) [{uri}]: {body}".Trim());
     }
 

@@ -42,7 +42,8 @@ public sealed class ThemeManager
     {
         try
         {
-            ApplyTheme(DefaultThemeId, persist: false, allowFallback: false);
+            if (!ApplyTheme(DefaultThemeId, persist: false, allowFallback: false))
+                ApplyTheme("modern-light", persist: false, allowFallback: false);
         }
         catch
         {
@@ -53,6 +54,8 @@ public sealed class ThemeManager
     public void ReloadRemoteThemes()
     {
         _themes.RemoveAll(theme => theme.IsUserTheme);
+        // A user theme may have replaced a built-in one of the same id; the built-in comes back first.
+        RegisterBuiltInThemes();
         LoadUserThemes();
         ThemesReloaded?.Invoke(this, EventArgs.Empty);
     }
