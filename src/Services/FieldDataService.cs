@@ -358,7 +358,7 @@ namespace IxveVio.Services
                 {
                     // When the server call fails, an entry with the request's Id is stored so
                     // tracking runs offline. The queued request carries the same Id, so the
-                    // server creates this entry on replay and a later pull replaces it in place.
+                    // server creates this entry on replay, and its answer replaces this one in place.
                     var local = new Zeiteintrag
                     {
                         Id = request.Id,
