@@ -3,8 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
-using CompiledAvaloniaXaml;
 using IxveVio.Base;
+using IxveVio.Themes;
 using IxveVio.ViewModels;
 using IxveVio.Views;
 

@@ -9,7 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 
-namespace CompiledAvaloniaXaml {
+namespace IxveVio.Themes {
     public partial class AvaloniaResources {
         /// <summary>
         /// Adds the shared styles to the given collection in a fixed order. Colours come from
