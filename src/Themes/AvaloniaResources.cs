@@ -90,12 +90,11 @@ namespace IxveVio.Themes {
                     new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("TextOnBrandBrush"))
                 }
             });
-            // 0x00FFFFFF has alpha 0, so the fill is fully transparent and the parent's brand
-            // background shows through. The 1px outline in TextOnBrandBrush is the only thing that
-            // marks the button's edge.
+            // The fill is fully transparent, so the parent's brand background shows through. The
+            // 1px outline in TextOnBrandBrush is the only thing that marks the button's edge.
             styles.Add(new Style(x => x.OfType<Button>().Class("dragon-chip-on-brand")) {
                 Setters = {
-                    new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)),
+                    new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent)),
                     new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("TextOnBrandBrush")),
                     new Setter(TemplatedControl.BorderBrushProperty, new DynamicResourceExtension("TextOnBrandBrush")),
                     new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1)),
@@ -116,7 +115,7 @@ namespace IxveVio.Themes {
             // padding keeps the hit area slightly larger than the text.
             styles.Add(new Style(x => x.OfType<Button>().Class("dragon-link")) {
                 Setters = {
-                    new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)),
+                    new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent)),
                     new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("AccentBrush")),
                     new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
                     new Setter(TemplatedControl.PaddingProperty, new Thickness(4)),
@@ -301,7 +300,7 @@ namespace IxveVio.Themes {
             // the spacing comes entirely from its parent.
             styles.Add(new Style(x => x.OfType<Border>().Class("dragon-option-row")) {
                 Setters = {
-                    new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)),
+                    new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent)),
                     new Setter(Border.BorderThicknessProperty, new Thickness(0)),
                     new Setter(Decorator.PaddingProperty, new Thickness(0)),
                     new Setter(Layoutable.MarginProperty, new Thickness(0))
@@ -339,7 +338,7 @@ namespace IxveVio.Themes {
             // cards and pages behind it stay visible.
             styles.Add(new Style(x => x.OfType<ScrollViewer>()) {
                 Setters = {
-                    new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu))
+                    new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent))
                 }
             });
             // Expander and CheckBox are restyled globally, without a class, so their text follows
