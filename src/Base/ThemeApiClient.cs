@@ -39,7 +39,7 @@ public sealed class ThemeApiClient : IDisposable
         }
         finally
         {
-            response?.Dispose();
+            response.Dispose();
         }
     }
 
@@ -60,7 +60,7 @@ public sealed class ThemeApiClient : IDisposable
         }
         finally
         {
-            response?.Dispose();
+            response.Dispose();
         }
     }
 

@@ -5,7 +5,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using System.Net.Http;
 using IxveVio.Models;
 using IxveVio.Sync;
 

@@ -55,9 +55,9 @@ public static class ThemeResourceLoader
                 return (null, null, null);
 
             return (
-                ReadStringResource(root, "ThemeId"),
-                ReadStringResource(root, "ThemeDisplayName"),
-                ReadStringResource(root, "ThemeVariant"));
+                ReadStringResource(root, ThemeManager.ThemeIdKey),
+                ReadStringResource(root, ThemeManager.ThemeDisplayNameKey),
+                ReadStringResource(root, ThemeManager.ThemeVariantKey));
         }
         catch
         {
