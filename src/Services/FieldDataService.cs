@@ -912,9 +912,9 @@ namespace IxveVio.Services
             // A retry runs when an incremental pull returns nothing and the store is still empty.
             // A full pull is then fetched once more, so a device whose timestamp is ahead of its
             // data does not stay empty.
-            var hatLokalDaten = _store.LoadKunden().Count > 0 || _store.LoadAuftraege().Count > 0;
+            var hatLokaleDaten = _store.LoadKunden().Count > 0 || _store.LoadAuftraege().Count > 0;
             var inkrementellLeer = pull.Kunden.Count == 0 && pull.Auftraege.Count == 0;
-            if (!fullSync && !hatLokalDaten && inkrementellLeer)
+            if (!fullSync && !hatLokaleDaten && inkrementellLeer)
             {
                 FieldSyncLog.Warn("Inkrementeller Pull lieferte keine Daten bei leerem lokalen Bestand – Vollabgleich wird wiederholt.");
                 _lastSyncUtc = null;
@@ -927,9 +927,8 @@ namespace IxveVio.Services
             // The timestamp is kept in both the store and the settings. ConfigureApi prefers the
             // settings value and falls back to the store.
             _lastSyncUtc = pull.ServerUtc;
-            var pulledAt = pull.ServerUtc;
-            _store.SetLastPullUtc(pulledAt);
-            AppSettingsStore.Update(s => { s.FieldDataLastSyncUtc = pulledAt; });
+            _store.SetLastPullUtc(pull.ServerUtc);
+            AppSettingsStore.Update(s => { s.FieldDataLastSyncUtc = pull.ServerUtc; });
             return pull;
         }
 
