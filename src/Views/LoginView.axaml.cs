@@ -1,7 +1,5 @@
 using Avalonia.Controls;
 
-using IxveVio.ViewModels;
-
 namespace IxveVio.Views;
 
 public partial class LoginView : UserControl
